@@ -654,7 +654,7 @@ internal unsafe partial class Module1
 
     internal static int write_buffer(void* opaque, byte* buf, int buf_size)
     {
-        return (int)fwrite((void*)buf, 1u, (uint)buf_size, (_iobuf*)null);
+        return (int)fwrite((void*)buf, 1u, (uint)buf_size, (_iobuf*)opaque);
     }
 
     internal static FFmpegToPic* InitFrameConverter(FFmpegToPic* converter)
