@@ -38,7 +38,7 @@ namespace StandIns
                 {
                     byte[] wanted = Encoding.Unicode.GetBytes(name + "\0");
                     if (BitConverter.ToUInt16(bytes, entry + 0x40) == wanted.Length
-                        && bytes.Skip(entry).Take(wanted.Length).SequenceEqual(wanted))
+                        && new ArraySegment<byte>(bytes, entry, wanted.Length).SequenceEqual(wanted))
                         return true;
                 }
             return false;
