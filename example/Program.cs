@@ -41,27 +41,36 @@ unsafe class Program
             case "equbToImage":
                 Console.WriteLine(openWord.equbToImage(lpfile, bytes.Length));
                 return 0;
+            case "CadToImage":
+                picture = openWord.CadToImage(lpfile, bytes.Length, ref size);
+                break;
+            case "pdftoImage":
+                picture = openWord.pdftoImage(lpfile, bytes.Length, ref size);
+                break;
+            case "WordBmp":
+                picture = openWord.WordBmp(lpfile, bytes.Length, ref size);
+                break;
+            case "SVGBmp":
+                picture = openWord.SVGBmp(lpfile, bytes.Length, ref size);
+                break;
             case "ExcelBmp":
                 picture = openWord.ExcelBmp(lpfile, bytes.Length, ref size, words.Contains("all"));
                 break;
-            default:
-                // CadToImage, pdftoImage, WordBmp, SVGBmp, PPtBmp and PdfBmp take the same arguments.
-                var method = typeof(OpenWord).GetMethod(args[0], new[] { typeof(IntPtr), typeof(int), typeof(int).MakeByRefType() });
-                if (method == null)
-                {
-                    Console.Error.WriteLine("unknown call: " + args[0]);
-                    return 2;
-                }
-                object[] arguments = { lpfile, bytes.Length, size };
-                picture = (IntPtr)method.Invoke(openWord, arguments);
-                size = (int)arguments[2];
+            case "PPtBmp":
+                picture = openWord.PPtBmp(lpfile, bytes.Length, ref size);
                 break;
+            case "PdfBmp":
+                picture = openWord.PdfBmp(lpfile, bytes.Length, ref size);
+                break;
+            default:
+                Console.Error.WriteLine("unknown call: " + args[0]);
+                return 2;
         }
+        byte[] data = new byte[size];
+        Marshal.Copy(picture, data, 0, size);
         Console.WriteLine("BmpSize " + size);
         if (size == 0)
             return 1;
-        byte[] data = new byte[size];
-        Marshal.Copy(picture, data, 0, size);
         if (output != null)
             File.WriteAllBytes(output, data);
         fixed (byte* start = data)

@@ -29,11 +29,13 @@ public class OpenWordTests
 
     static Bitmap Picture(Call call, byte[] input)
     {
+        // Allocated first: the returned array is not pinned, and an allocation could let the
+        // collector move it before it is copied.
+        byte[] output = new byte[8 << 20];
         int size = 0;
         IntPtr result = call(Unmanaged(input), input.Length, ref size);
-        byte[] output = new byte[size];
         Marshal.Copy(result, output, 0, size);
-        return size == 0 ? null : new Bitmap(new MemoryStream(output));
+        return size == 0 ? null : new Bitmap(new MemoryStream(output, 0, size));
     }
 
     static bool Inked(Bitmap picture, int left, int top, int width, int height) =>
