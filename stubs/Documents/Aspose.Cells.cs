@@ -42,9 +42,8 @@ namespace Aspose.Cells
         public Workbook(Stream stream)
         {
             byte[] bytes = Render.Peek(stream);
-            bool binary = bytes.Length > 1 && (bytes[0] == 'P' && bytes[1] == 'K' || bytes[0] == 0xD0 && bytes[1] == 0xCF);
             using (var input = new MemoryStream(bytes))
-            using (IExcelDataReader reader = binary ? ExcelReaderFactory.CreateReader(input) : ExcelReaderFactory.CreateCsvReader(input))
+            using (IExcelDataReader reader = Render.IsZip(bytes) || Render.IsOle2(bytes) ? ExcelReaderFactory.CreateReader(input) : ExcelReaderFactory.CreateCsvReader(input))
                 do
                 {
                     var sheet = new Worksheet();

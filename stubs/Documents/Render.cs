@@ -31,7 +31,7 @@ namespace StandIns
         // names the stream.
         internal static bool HasOle2Stream(byte[] bytes, params string[] names)
         {
-            if (bytes.Length < 512 || BitConverter.ToUInt64(bytes, 0) != 0xE11AB1A1E011CFD0)
+            if (!IsOle2(bytes))
                 return false;
             for (int entry = 512; entry + 128 <= bytes.Length; entry += 128)
                 foreach (string name in names)
@@ -44,9 +44,11 @@ namespace StandIns
             return false;
         }
 
-        internal static ZipArchive Zip(byte[] bytes) =>
-            bytes.Length > 4 && bytes[0] == 'P' && bytes[1] == 'K' && bytes[2] == 3 && bytes[3] == 4
-                ? new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read) : null;
+        internal static bool IsOle2(byte[] bytes) => bytes.Length >= 512 && BitConverter.ToUInt64(bytes, 0) == 0xE11AB1A1E011CFD0;
+
+        internal static bool IsZip(byte[] bytes) => bytes.Length > 4 && bytes[0] == 'P' && bytes[1] == 'K' && bytes[2] == 3 && bytes[3] == 4;
+
+        internal static ZipArchive Zip(byte[] bytes) => IsZip(bytes) ? new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read) : null;
 
         internal static string Text(ZipArchive zip, string name)
         {
