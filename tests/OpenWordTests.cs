@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using OpenWordDll;
@@ -29,13 +30,23 @@ public class OpenWordTests
 
     static Bitmap Picture(Call call, byte[] input)
     {
-        // Allocated first: the returned array is not pinned, and an allocation could let the
-        // collector move it before it is copied.
-        byte[] output = new byte[8 << 20];
+        // The host keeps the address in its own memory and reads the picture later, when the
+        // collector may have run.
+        IntPtr host = Marshal.AllocHGlobal(8);
+        Host(call, input, host);
+        GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
+        int size = Marshal.ReadInt32(host, 4);
+        byte[] output = new byte[size];
+        Marshal.Copy(Marshal.ReadIntPtr(host), output, 0, size);
+        return size == 0 ? null : new Bitmap(new MemoryStream(output));
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static void Host(Call call, byte[] input, IntPtr host)
+    {
         int size = 0;
-        IntPtr result = call(Unmanaged(input), input.Length, ref size);
-        Marshal.Copy(result, output, 0, size);
-        return size == 0 ? null : new Bitmap(new MemoryStream(output, 0, size));
+        Marshal.WriteIntPtr(host, call(Unmanaged(input), input.Length, ref size));
+        Marshal.WriteInt32(host, 4, size);
     }
 
     static bool Inked(Bitmap picture, int left, int top, int width, int height) =>
@@ -51,9 +62,11 @@ public class OpenWordTests
         return bytes.ToArray();
     }
 
-    static readonly byte[] Docx = Zip(
-        "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>",
+    static byte[] WordPackage(string contentType) => Zip(
+        "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Override PartName=\"/word/document.xml\" ContentType=\"application/" + contentType + ".main+xml\"/></Types>",
         "word/document.xml", "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Hello </w:t></w:r><w:r><w:t>world</w:t></w:r></w:p></w:body></w:document>");
+
+    static readonly byte[] Docx = WordPackage("vnd.openxmlformats-officedocument.wordprocessingml.document");
 
     // Columns A to O, rows 1 to 60: larger than an A4 page.
     static readonly byte[] Xlsx = Zip(
@@ -176,6 +189,7 @@ public class OpenWordTests
     public void CheckFileFormatCodes()
     {
         Assert.Equal(13, Format(Docx));
+        Assert.Equal(13, Format(WordPackage("vnd.ms-word.document.macroEnabled")));
         Assert.Equal(17, Format(Encoding.ASCII.GetBytes(@"{\rtf1 text}")));
         Assert.Equal(5, Format(Dxf));
         Assert.Equal(1, Format(Encoding.ASCII.GetBytes("just text\n")));

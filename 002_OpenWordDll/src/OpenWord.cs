@@ -26,6 +26,17 @@ namespace OpenWordDll
 {
     public class OpenWord
     {
+        // The picture last handed to the caller stays pinned, and so in place, until the next
+        // one replaces it.
+        GCHandle pinned;
+        IntPtr Pin(byte[] bytes)
+        {
+            if (pinned.IsAllocated)
+                pinned.Free();
+            pinned = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            return pinned.AddrOfPinnedObject();
+        }
+
         //"CAD转图片";
         public IntPtr CadToImage(IntPtr lpfile, int size, ref int BmpSize)
         {
@@ -51,6 +62,7 @@ namespace OpenWordDll
                 imageOptions.VectorRasterizationOptions = rasterizationOptions;
 
                 image.Save(memoryStream, imageOptions);
+                image.Dispose();
 
                 // The stream length is a long narrowed to int, so output must stay below 2 GB.
                 BmpSize = (int)memoryStream.Length;
@@ -69,7 +81,7 @@ namespace OpenWordDll
             memoryStreamPDF.Close();
             // The returned address points at the first byte of the managed JPEG buffer. The caller
             // reads exactly BmpSize bytes from it.
-            return Marshal.UnsafeAddrOfPinnedArrayElement(bytes2, 0);
+            return Pin(bytes2);
         }
         //"equb文件";
         public String equbToImage(IntPtr lpfile, int size)
@@ -122,6 +134,8 @@ namespace OpenWordDll
                 // GetPageImage takes a zero-based index here, so 0 is the first page.
                 System.Drawing.Image img = file.GetPageImage(0, 200); //set dpi value to 200
                 img.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                img.Dispose();
+                file.Dispose();
             }
             catch (Exception ex)
             {
@@ -133,7 +147,7 @@ namespace OpenWordDll
             byte[] bytes2 = memoryStream.ToArray();
             memoryStream.Close();
             memoryStreamPDF.Close();
-            return Marshal.UnsafeAddrOfPinnedArrayElement(bytes2, 0);
+            return Pin(bytes2);
         }
 
         //"word转图片";
@@ -162,7 +176,7 @@ namespace OpenWordDll
             byte[] bytes2 = memoryStream.ToArray();
             memoryStream.Close();
             memoryStreamWord.Close();
-            return Marshal.UnsafeAddrOfPinnedArrayElement(bytes2, 0);
+            return Pin(bytes2);
         }
 
         //"svg转图片";
@@ -193,7 +207,7 @@ namespace OpenWordDll
             byte[] bytes2 = memoryStream.ToArray();
             memoryStream.Close();
             memoryStreamExcel.Close();
-            return Marshal.UnsafeAddrOfPinnedArrayElement(bytes2, 0);
+            return Pin(bytes2);
         }
 
         //"excel转图片";
@@ -235,7 +249,7 @@ namespace OpenWordDll
             byte[] bytes2 = memoryStream.ToArray();
             memoryStream.Close();
 
-            return Marshal.UnsafeAddrOfPinnedArrayElement(bytes2, 0);
+            return Pin(bytes2);
         }
 
         public IntPtr PPtBmp(IntPtr lpfile, int size, ref int BmpSize)
@@ -252,7 +266,9 @@ namespace OpenWordDll
 
                 // A scale of 1 on both axes keeps the thumbnail at the slide's own size. Only the
                 // first slide is used.
-                ppt.Slides[0].GetThumbnail(1f, 1f).Save(memoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                using (Bitmap thumbnail = ppt.Slides[0].GetThumbnail(1f, 1f))
+                    thumbnail.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                ppt.Dispose();
             }
             catch (Exception ex)
             {
@@ -266,7 +282,7 @@ namespace OpenWordDll
             byte[] bytes2 = memoryStream.ToArray();
             memoryStream.Close();
             memoryStreamPPT.Close();
-            return Marshal.UnsafeAddrOfPinnedArrayElement(bytes2, 0);
+            return Pin(bytes2);
         }
 
         //pdf文件转图形
@@ -293,7 +309,7 @@ namespace OpenWordDll
             byte[] bytes2 = memoryStreamOut.ToArray();
             memoryStreamOut.Close();
             memoryStreamPdf.Close();
-            return Marshal.UnsafeAddrOfPinnedArrayElement(bytes2, 0);
+            return Pin(bytes2);
         }
 
         //判断文档格式;
@@ -313,9 +329,10 @@ namespace OpenWordDll
                 return -1;
             }
             int nReturn = -1;
-            // Codes 11 to 22 are Word family formats. The other codes are 1 for plain text, 5 for
-            // DXF, 2 for CAD, 6 for PDF, 3 for spreadsheet and 4 for presentation. Negative values
-            // mean the format was not recognised by the probe that was tried.
+            // Codes 11 to 22 are Word family formats; a macro-enabled document shares 13 with docx.
+            // The other codes are 1 for plain text, 5 for DXF, 2 for CAD, 6 for PDF, 3 for
+            // spreadsheet and 4 for presentation. Negative values mean the format was not
+            // recognised by the probe that was tried.
             switch (i.LoadFormat)
             {
                 case Aspose.Words.LoadFormat.Doc:
@@ -325,6 +342,7 @@ namespace OpenWordDll
                     nReturn = 12;
                     break;
                 case Aspose.Words.LoadFormat.Docx:
+                case Aspose.Words.LoadFormat.Docm:
                     nReturn = 13;
                     break;
                 case Aspose.Words.LoadFormat.Dotx:
@@ -414,6 +432,7 @@ namespace OpenWordDll
                 {
                     // Only whether the PDF opens is tested. The opened file itself is not used.
                     PDFFile file = PDFFile.Open(memoryStream);
+                    file.Dispose();
                     return 6;
                 }
                 catch (Exception ex)
@@ -466,6 +485,7 @@ namespace OpenWordDll
                     // Presentations are detected by a full load. Any exception there yields -1,
                     // and a successful load yields 4.
                     Presentation p = new Aspose.Slides.Presentation(memoryStream);
+                    p.Dispose();
                 }
                 catch (Exception ex)
                 {

@@ -13,7 +13,7 @@ using StandIns;
 
 namespace Aspose.CAD
 {
-    public class Image
+    public class Image : IDisposable
     {
         readonly List<PointF[]> shapes = new List<PointF[]>();
 
@@ -46,6 +46,8 @@ namespace Aspose.CAD
             }
             return image;
         }
+
+        public void Dispose() => shapes.Clear();
 
         void Add(string type, List<KeyValuePair<string, double>> groups)
         {

@@ -45,7 +45,7 @@ namespace Aspose.Pdf.Devices
 
 namespace O2S.Components.PDFRender4NET
 {
-    public class PDFFile
+    public class PDFFile : System.IDisposable
     {
         PdfDocument document;
 
@@ -53,5 +53,7 @@ namespace O2S.Components.PDFRender4NET
 
         // Numbered from 0.
         public Bitmap GetPageImage(int pageIndex, float dpi) => Render.PdfPage(document.GetPage(pageIndex + 1), dpi);
+
+        public void Dispose() => document.Dispose();
     }
 }

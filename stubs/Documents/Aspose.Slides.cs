@@ -9,7 +9,7 @@ using StandIns;
 
 namespace Aspose.Slides
 {
-    public class Presentation
+    public class Presentation : System.IDisposable
     {
         public Presentation(Stream stream)
         {
@@ -38,6 +38,8 @@ namespace Aspose.Slides
         }
 
         public List<Slide> Slides { get; } = new List<Slide>();
+
+        public void Dispose() => Slides.Clear();
     }
 
     public class Slide

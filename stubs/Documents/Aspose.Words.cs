@@ -11,7 +11,7 @@ using StandIns;
 
 namespace Aspose.Words
 {
-    public enum LoadFormat { Unknown, Doc, Dot, Docx, Dotx, Dotm, FlatOpc, Rtf, Html, Mhtml, WordML, Odt, Ott, Text }
+    public enum LoadFormat { Unknown, Doc, Dot, Docx, Docm, Dotx, Dotm, FlatOpc, Rtf, Html, Mhtml, WordML, Odt, Ott, Text }
 
     public enum SaveFormat { Jpeg }
 
@@ -36,6 +36,8 @@ namespace Aspose.Words
                     string mimetype = Render.Text(zip, "mimetype");
                     if (types.Contains("wordprocessingml.document.main+xml"))
                         return LoadFormat.Docx;
+                    if (types.Contains("ms-word.document.macroEnabled.main+xml"))
+                        return LoadFormat.Docm;
                     if (types.Contains("wordprocessingml.template.main+xml"))
                         return LoadFormat.Dotx;
                     if (types.Contains("ms-word.template.macroEnabledTemplate.main+xml"))
@@ -75,7 +77,7 @@ namespace Aspose.Words
             {
                 paragraphs.AddRange(Encoding.UTF8.GetString(bytes).Split('\n').Select(line => line.TrimEnd('\r')));
             }
-            else if (format == LoadFormat.Docx || format == LoadFormat.Dotx || format == LoadFormat.Dotm)
+            else if (format == LoadFormat.Docx || format == LoadFormat.Docm || format == LoadFormat.Dotx || format == LoadFormat.Dotm)
             {
                 XNamespace w = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
                 using (var zip = Render.Zip(bytes))
