@@ -34,13 +34,16 @@ public class OpenWordTests
         // collector may have run.
         IntPtr host = Marshal.AllocHGlobal(8);
         Host(call, input, host);
-        GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
         int size = Marshal.ReadInt32(host, 4);
         byte[] output = new byte[size];
         Marshal.Copy(Marshal.ReadIntPtr(host), output, 0, size);
         return size == 0 ? null : new Bitmap(new MemoryStream(output));
     }
 
+    // A frame of its own, so that no copy of the address stays on the stack that Mono scans.
     [MethodImpl(MethodImplOptions.NoInlining)]
     static void Host(Call call, byte[] input, IntPtr host)
     {
