@@ -24,26 +24,26 @@ public unsafe class ModuleTests
 
     static sbyte* Ansi(string text) => (sbyte*)Marshal.StringToHGlobalAnsi(text);
 
-    static std.ap* NewText()
+    static std.@string* NewText()
     {
-        std.ap* text = (std.ap*)Module1.@new(24);
-        Module1.apj(text, false, 0);
+        std.@string* text = (std.@string*)Module1.@new(24);
+        Module1._Tidy(text, false, 0);
         return text;
     }
 
-    static std.ao* NewWideText()
+    static std.wstring* NewWideText()
     {
-        std.ao* text = (std.ao*)Module1.@new(24);
-        Module1.app(text, false, 0);
+        std.wstring* text = (std.wstring*)Module1.@new(24);
+        Module1._Tidy(text, false, 0);
         return text;
     }
 
-    static string Wide(std.ao* text) => new string((char*)Module1.TextBuffer(text, 2), 0, *(int*)((byte*)text + 0x10));
+    static string Wide(std.wstring* text) => new string((char*)Module1.TextBuffer(text, 2), 0, *(int*)((byte*)text + 0x10));
 
     [Fact]
     public void NarrowString()
     {
-        std.ap* text = NewText();
+        std.@string* text = NewText();
         foreach (char c in "hello world, hello again") Module1.AppendTextChar(text, (sbyte)c);
         Assert.Equal(24u, Module1.GetTextLength(text));
         Assert.True(Module1.EqualsText(text, Ansi("hello world, hello again")));
@@ -54,36 +54,36 @@ public unsafe class ModuleTests
         Assert.Equal(13u, Module1.FindLastText(text, Ansi("hello"), uint.MaxValue));
         Assert.Equal(0u, Module1.FindLastText(text, Ansi("hello"), 12));
         Assert.Equal(uint.MaxValue, Module1.FindLastText(text, Ansi("again!"), uint.MaxValue));
-        std.ai begin, end;
+        std.string_iterator begin, end;
         Module1.GetBegin(text, &begin);
         Module1.GetEnd(text, &end);
         Assert.Equal(24, *(int*)&end - *(int*)&begin);
 
-        std.ap* copy = NewText();
+        std.@string* copy = NewText();
         Module1.CopyAssignString(copy, text);
         Assert.True(Module1.EqualsText(copy, Ansi("hello world, hello again")));
         Assert.NotEqual(*(int*)copy, *(int*)text);
-        std.ap* moved = NewText();
+        std.@string* moved = NewText();
         Module1.MoveAssignString(moved, copy);
         Assert.True(Module1.EqualsText(moved, Ansi("hello world, hello again")));
         Assert.True(Module1.IsTextEmpty(copy));
-        Assert.Throws<ArgumentOutOfRangeException>(() => Module1.apf((std.ap*)copy, (std.ap*)text, 25, 1));
-        Module1.apf(copy, text, 6, 5);
+        Assert.Throws<ArgumentOutOfRangeException>(() => Module1.assign(copy, text, 25, 1));
+        Module1.assign(copy, text, 6, 5);
         Assert.True(Module1.EqualsText(copy, Ansi("world")));
-        Module1.apj(text, true, 0);
-        Module1.apj(moved, true, 0);
+        Module1._Tidy(text, true, 0);
+        Module1._Tidy(moved, true, 0);
     }
 
     [Fact]
     public void WideString()
     {
-        std.ao* text = NewWideText();
+        std.wstring* text = NewWideText();
         fixed (char* source = "wide text past seven")
             Module1.AssignWideString(text, source);
         Module1.FillWideChars(text, 0, 4, 'W');
         Module1.FillWideChars(text, 5, 1, 'T');
         Assert.Equal("WWWW Text past seven", Wide(text));
-        std.ao* moved = NewWideText();
+        std.wstring* moved = NewWideText();
         Module1.MoveAssignWideString(moved, text);
         Assert.Equal("WWWW Text past seven", Wide(moved));
         Assert.Equal("", Wide(text));
@@ -91,7 +91,7 @@ public unsafe class ModuleTests
             Module1.AssignWideText(text, source);
         Assert.Equal("abc", Wide(text));
         Assert.True(Module1.TextBuffer(text, 2) == (byte*)text);
-        Module1.app(moved, true, 0);
+        Module1._Tidy(moved, true, 0);
     }
 
     [Fact]
@@ -114,7 +114,7 @@ public unsafe class ModuleTests
     [Fact]
     public void AttributeListGrowsAndIsReleased()
     {
-        std.cn* list = (std.cn*)Zeroed(12);
+        std.vector_SFILEATTRIBUTE* list = (std.vector_SFILEATTRIBUTE*)Zeroed(12);
         byte* attribute = Zeroed(40);
         for (byte i = 0; i < 5; i++)
         {
@@ -134,7 +134,7 @@ public unsafe class ModuleTests
     public void StringList()
     {
         string longText = new string('x', 70);
-        std.cr* list = (std.cr*)Zeroed(12);
+        std.vector_CDuiString* list = (std.vector_CDuiString*)Zeroed(12);
         DuiLib.CDuiString* item = (DuiLib.CDuiString*)Zeroed(132);
         fixed (char* text = "short")
         {
@@ -244,9 +244,9 @@ public unsafe class ModuleTests
         byte* pixels = Module1.LoadAndFlip(Context(png.ToArray()), &x, &y, &comp, 3);
         Assert.Equal(new[] { 1, 3, 4 }, new[] { x, y, comp });
         Assert.Equal(new byte[] { 255, 0, 0, 0, 255, 0, 0, 0, 255 }, Bytes(pixels, 9));
-        Module1.abg = 1;
+        Module1.stbi__vertically_flip_on_load = 1;
         pixels = Module1.LoadAndFlip(Context(png.ToArray()), &x, &y, &comp, 0);
-        Module1.abg = 0;
+        Module1.stbi__vertically_flip_on_load = 0;
         Assert.Equal(new byte[] { 0, 0, 255, 255, 0, 255, 0, 255, 255, 0, 0, 255 }, Bytes(pixels, 12));
         Assert.True(Module1.LoadAndFlip(Context(new byte[] { 1, 2, 3, 4 }), &x, &y, &comp, 3) == null);
     }
@@ -366,10 +366,10 @@ public unsafe class ModuleTests
         Marshal.Copy(new byte[] { 64, 10, 32, 128, 1, 2, 3, 0 }, 0, (IntPtr)pixels, 8);
         Module1.ConvertIphonePixels((stbimage.stbi__png*)png);
         Assert.Equal(new byte[] { 32, 10, 64, 128, 3, 2, 1, 0 }, Bytes(pixels, 8));
-        Module1.aao = 1;
+        Module1.stbi__unpremultiply_on_load = 1;
         Marshal.Copy(new byte[] { 64, 10, 32, 128, 1, 2, 3, 0 }, 0, (IntPtr)pixels, 8);
         Module1.ConvertIphonePixels((stbimage.stbi__png*)png);
-        Module1.aao = 0;
+        Module1.stbi__unpremultiply_on_load = 0;
         Assert.Equal(new byte[] { 63, 19, 127, 128, 3, 2, 1, 0 }, Bytes(pixels, 8));
     }
 

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 internal unsafe partial class Module1
 {
-    internal static void TakeWideString(std.ao* target, std.ao* _Right)
+    internal static void TakeWideString(std.wstring* target, std.wstring* _Right)
     {
         // A capacity below 8 means the chars sit inside the object and are copied. Otherwise the
         // heap pointer is taken over.
@@ -28,14 +28,14 @@ internal unsafe partial class Module1
         }
         *(int*)((byte*)target + 0x10) = *(int*)((byte*)_Right + 0x10);
         *(int*)((byte*)target + 0x14) = *(int*)((byte*)_Right + 0x14);
-        app(_Right, false, 0u);
+        _Tidy(_Right, false, 0u);
     }
 
     /// <summary>
     /// Writes _Count copies of _Ch starting at _Off. _Off + _Count must stay within the buffer, and
     /// the size and terminator are left unchanged.
     /// </summary>
-    internal static void FillWideChars(std.ao* target, uint _Off, uint _Count, [MarshalAs(UnmanagedType.U2)] char _Ch)
+    internal static void FillWideChars(std.wstring* target, uint _Off, uint _Count, [MarshalAs(UnmanagedType.U2)] char _Ch)
     {
         if (_Count == 1u)
         {
@@ -89,7 +89,7 @@ internal unsafe partial class Module1
         // pass.
         if (uint.MaxValue / _Sz < _Count)
         {
-            bib();
+            _Xbad_alloc();
         }
         void* block;
         uint size = _Count * _Sz;
@@ -101,7 +101,7 @@ internal unsafe partial class Module1
             // Catches size + 35 wrapping past uint.MaxValue.
             if (paddedSize <= size)
             {
-                bib();
+                _Xbad_alloc();
             }
             uint rawAddress = (uint)@new(paddedSize);
             if (rawAddress == 0u)
@@ -190,12 +190,12 @@ internal unsafe partial class Module1
         return hbmm;
     }
 
-    internal static void ReleaseAttributeList(std.cn* list)
+    internal static void ReleaseAttributeList(std.vector_SFILEATTRIBUTE* list)
     {
-        aqe(list);
+        _Tidy(list);
     }
 
-    internal static std.ao* AssignWideString(std.ao* target, char* _Ptr)
+    internal static std.wstring* AssignWideString(std.wstring* target, char* _Ptr)
     {
         uint length;
         if (*(ushort*)_Ptr == 0)
@@ -212,10 +212,10 @@ internal unsafe partial class Module1
             // The pointer difference counts chars, not bytes, so "ab" gives 2.
             length = (uint)(end - _Ptr);
         }
-        return aou(target, _Ptr, length);
+        return assign(target, _Ptr, length);
     }
 
-    internal static uint FindText(std.ap* text, sbyte* _Ptr, uint _Off)
+    internal static uint FindText(std.@string* text, sbyte* _Ptr, uint _Off)
     {
         uint _Count;
         if (*_Ptr == 0)
@@ -231,21 +231,21 @@ internal unsafe partial class Module1
             } while (*_End != 0);
             _Count = (uint)(_End - _Ptr);
         }
-        return aqc(text, _Ptr, _Off, _Count);
+        return find(text, _Ptr, _Off, _Count);
     }
 
-    internal static uint GetTextLength(std.ap* text)
+    internal static uint GetTextLength(std.@string* text)
     {
         return (uint)*(int*)((byte*)text + 0x10);
     }
 
-    internal static void AddAttribute(std.cn* list, SFILEATTRIBUTE* attribute)
+    internal static void AddAttribute(std.vector_SFILEATTRIBUTE* list, SFILEATTRIBUTE* attribute)
     {
         // Growth happens when the last pointer reaches the end of storage. Elements are 40 bytes
         // each.
         if (*(int*)((byte*)list + 0x4) == *(int*)((byte*)list + 0x8))
         {
-            aqh(list, 1u);
+            _Reserve(list, 1u);
         }
         SFILEATTRIBUTE* slot = (SFILEATTRIBUTE*)*(int*)((byte*)list + 0x4);
         SFILEATTRIBUTE* block = slot;
@@ -255,7 +255,7 @@ internal unsafe partial class Module1
         {
             if (slot != null)
             {
-                apu(slot, attribute);
+                CopyAttribute(slot, attribute);
             }
             constructed = true;
         }
@@ -274,19 +274,19 @@ internal unsafe partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsTextEmpty(std.ap* text)
+    internal static bool IsTextEmpty(std.@string* text)
     {
         return *(int*)((byte*)text + 0x10) == 0;
     }
 
-    internal static void AppendTextChar(std.ap* text, sbyte _Ch)
+    internal static void AppendTextChar(std.@string* text, sbyte _Ch)
     {
         sbyte* buffer;
         uint length = (uint)*(int*)((byte*)text + 0x10);
         // Grows by one only when the size has reached capacity.
         if ((int)length == *(int*)((byte*)text + 0x14))
         {
-            apk(text, length + 1u, false);
+            _Grow(text, length + 1u, false);
         }
         if (0x10u <= (uint)*(int*)((byte*)text + 0x14))
         {
@@ -366,7 +366,7 @@ internal unsafe partial class Module1
         return null;
     }
 
-    internal static std.ai* GetEnd(std.ap* text, std.ai* result)
+    internal static std.string_iterator* GetEnd(std.@string* text, std.string_iterator* result)
     {
         sbyte* buffer;
         // A capacity of 16 or more means a heap buffer. The end pointer sits on the terminator.
@@ -382,7 +382,7 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static std.ai* GetBegin(std.ap* text, std.ai* result)
+    internal static std.string_iterator* GetBegin(std.@string* text, std.string_iterator* result)
     {
         sbyte* buffer;
         if (16u <= (uint)*(int*)((byte*)text + 0x14))
@@ -397,7 +397,7 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static void TakeString(std.ap* target, std.ap* _Right)
+    internal static void TakeString(std.@string* target, std.@string* _Right)
     {
         // Narrow strings keep up to 15 chars inline. The same 16 bytes hold 7 wide chars plus the
         // terminator.
@@ -419,21 +419,21 @@ internal unsafe partial class Module1
         }
         *(int*)((byte*)target + 0x10) = *(int*)((byte*)_Right + 0x10);
         *(int*)((byte*)target + 0x14) = *(int*)((byte*)_Right + 0x14);
-        apj(_Right, false, 0u);
+        _Tidy(_Right, false, 0u);
     }
 
-    internal static std.ap* MoveAssignString(std.ap* target, std.ap* _Right)
+    internal static std.@string* MoveAssignString(std.@string* target, std.@string* _Right)
     {
         // Moving a string onto itself leaves it unchanged.
         if (target != _Right)
         {
-            apj(target, true, 0u);
+            _Tidy(target, true, 0u);
             TakeString(target, _Right);
         }
         return target;
     }
 
-    internal static uint FindLastText(std.ap* text, sbyte* _Ptr, uint _Off)
+    internal static uint FindLastText(std.@string* text, sbyte* _Ptr, uint _Off)
     {
         uint _Count;
         if (*_Ptr == 0)
@@ -449,10 +449,10 @@ internal unsafe partial class Module1
             } while (*_End != 0);
             _Count = (uint)(_End - _Ptr);
         }
-        return ari(text, _Ptr, _Off, _Count);
+        return rfind(text, _Ptr, _Off, _Count);
     }
 
-    internal static std.ao* AssignWideText(std.ao* target, char* _Ptr)
+    internal static std.wstring* AssignWideText(std.wstring* target, char* _Ptr)
     {
         uint length;
         if (*(ushort*)_Ptr == 0)
@@ -468,20 +468,20 @@ internal unsafe partial class Module1
             } while (*(short*)end != 0);
             length = (uint)(end - _Ptr);
         }
-        return aou(target, _Ptr, length);
+        return assign(target, _Ptr, length);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool EqualsText(std.ap* _Left, sbyte* _Right)
+    internal static bool EqualsText(std.@string* _Left, sbyte* _Right)
     {
-        return arl(_Left, _Right) == 0;
+        return compare(_Left, _Right) == 0;
     }
 
-    internal static std.ao* MoveAssignWideString(std.ao* target, std.ao* _Right)
+    internal static std.wstring* MoveAssignWideString(std.wstring* target, std.wstring* _Right)
     {
         if (target != _Right)
         {
-            app(target, true, 0u);
+            _Tidy(target, true, 0u);
             TakeWideString(target, _Right);
         }
         return target;
@@ -542,16 +542,16 @@ internal unsafe partial class Module1
         return _Left_size > _Right_size ? 1 : 0;
     }
 
-    internal static std.ap* CopyAssignString(std.ap* target, std.ap* _Right)
+    internal static std.@string* CopyAssignString(std.@string* target, std.@string* _Right)
     {
         if (target != _Right)
         {
-            apf(target, _Right, 0u, uint.MaxValue);
+            assign(target, _Right, 0u, uint.MaxValue);
         }
         return target;
     }
 
-    internal static void AddString(std.cr* list, DuiLib.CDuiString* _Val)
+    internal static void AddString(std.vector_CDuiString* list, DuiLib.CDuiString* _Val)
     {
         int last = *(int*)((byte*)list + 4);
         // _Val may point into this list. Its index is kept because growing can move the storage,
@@ -566,7 +566,7 @@ internal unsafe partial class Module1
             // _Val points into.
             if (last == *(int*)((byte*)list + 8))
             {
-                art(list, 1u);
+                _Reserve(list, 1u);
             }
             source = (DuiLib.CDuiString*)(index * 132 + *(int*)list);
         }
@@ -574,7 +574,7 @@ internal unsafe partial class Module1
         {
             if (last == *(int*)((byte*)list + 8))
             {
-                art(list, 1u);
+                _Reserve(list, 1u);
             }
             source = _Val;
         }
@@ -585,7 +585,7 @@ internal unsafe partial class Module1
         {
             if (slot != null)
             {
-                bie(slot, source);
+                CopyDuiString(slot, source);
             }
             constructed = true;
         }
@@ -599,7 +599,7 @@ internal unsafe partial class Module1
         *(int*)((byte*)list + 4) = *(int*)((byte*)list + 4) + 132;
     }
 
-    internal static void ClearStringList(std.cr* list)
+    internal static void ClearStringList(std.vector_CDuiString* list)
     {
         uint first = (uint)*(int*)list;
         // A null start means nothing was allocated. After freeing, all three pointers are zeroed
@@ -610,7 +610,7 @@ internal unsafe partial class Module1
             DuiLib.CDuiString* item = (DuiLib.CDuiString*)first;
             while (item != end)
             {
-                bif(item);
+                DestroyDuiString(item);
                 item = (DuiLib.CDuiString*)((byte*)item + 132);
             }
             first = (uint)*(int*)list;
@@ -623,7 +623,7 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void ReleaseStringList(std.cr* list)
+    internal static void ReleaseStringList(std.vector_CDuiString* list)
     {
         ClearStringList(list);
     }
@@ -701,8 +701,8 @@ internal unsafe partial class Module1
 
     internal static byte* LoadAndFlip(stbimage.stbi__context* s, int* x, int* y, int* comp, int req_comp)
     {
-        byte* result = asj(s, x, y, comp, req_comp);
-        if (abg != 0 && result != null)
+        byte* result = stbi__load_main(s, x, y, comp, req_comp);
+        if (stbi__vertically_flip_on_load != 0 && result != null)
         {
             int width = *x;
             int height = *y;
@@ -998,16 +998,16 @@ internal unsafe partial class Module1
 
     internal static void SelectJpegKernels(stbimage.stbi__jpeg* j)
     {
-        *(int*)((byte*)j + 0x4700) = abj;
-        *(int*)((byte*)j + 0x4704) = abp;
-        *(int*)((byte*)j + 0x4708) = abn;
+        *(int*)((byte*)j + 0x4700) = stbi__idct_block;
+        *(int*)((byte*)j + 0x4704) = stbi__YCbCr_to_RGB_row;
+        *(int*)((byte*)j + 0x4708) = stbi__resample_row_hv_2;
         // All three slots are written together, so they come either all from the first set or all
         // from the second.
-        if ((bji() & 67108864) != 0)
+        if ((stbi__cpuid3() & 67108864) != 0)
         {
-            *(int*)((byte*)j + 0x4700) = abq;
-            *(int*)((byte*)j + 0x4704) = abr;
-            *(int*)((byte*)j + 0x4708) = abs;
+            *(int*)((byte*)j + 0x4700) = stbi__idct_simd;
+            *(int*)((byte*)j + 0x4704) = stbi__YCbCr_to_RGB_simd;
+            *(int*)((byte*)j + 0x4708) = stbi__resample_row_hv_2_simd;
         }
     }
 
@@ -1117,7 +1117,7 @@ internal unsafe partial class Module1
                 pixel = pixel + 3;
             }
         }
-        else if (aao != 0)
+        else if (stbi__unpremultiply_on_load != 0)
         {
             for (uint remaining = pixelCount; remaining > 0u; remaining = remaining - 1u)
             {
@@ -1199,11 +1199,12 @@ internal unsafe partial class Module1
 
     internal static int IsPsd(stbimage.stbi__context* s)
     {
-        // high is read before the second aso call, so the first value forms the upper 16 bits.
-        uint high = (uint)aso(s);
+        // high is read before the second stbi__get16be call, so the first value forms the upper 16
+        // bits.
+        uint high = (uint)stbi__get16be(s);
         // The read position is restored whether or not the value matches, so another format check
         // can start from the same place.
-        bool matches = aso(s) + (int)(high * 0x10000u) == 0x38425053;
+        bool matches = stbi__get16be(s) + (int)(high * 0x10000u) == 0x38425053;
         *(int*)((byte*)s + 168) = *(int*)((byte*)s + 176);
         *(int*)((byte*)s + 172) = *(int*)((byte*)s + 180);
         if (matches)

@@ -8,35 +8,35 @@ namespace std
     // basic_string<char>: buffer or pointer at 0, size at 0x10, capacity at 0x14.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
     [NativeCppClass]
-    internal struct ap
+    internal struct @string
     {
     }
 
-    // basic_string<wchar_t>, laid out as ap.
+    // basic_string<wchar_t>, laid out as string.
     [StructLayout(LayoutKind.Sequential, Size = 24)]
     [NativeCppClass]
-    internal struct ao
+    internal struct wstring
     {
     }
 
     // string iterator: one pointer.
     [StructLayout(LayoutKind.Sequential, Size = 4)]
     [NativeCppClass]
-    internal struct ai
+    internal struct string_iterator
     {
     }
 
     // vector<SFILEATTRIBUTE>: first, last and end of storage at 0, 4 and 8.
     [StructLayout(LayoutKind.Sequential, Size = 12)]
     [NativeCppClass]
-    internal struct cn
+    internal struct vector_SFILEATTRIBUTE
     {
     }
 
-    // vector<DuiLib::CDuiString>, laid out as cn.
+    // vector<DuiLib::CDuiString>, laid out as vector_SFILEATTRIBUTE.
     [StructLayout(LayoutKind.Sequential, Size = 12)]
     [NativeCppClass]
-    internal struct cr
+    internal struct vector_CDuiString
     {
     }
 

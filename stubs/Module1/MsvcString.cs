@@ -66,23 +66,23 @@ internal unsafe partial class Module1
         return 0u < _Newsize;
     }
 
-    internal static void apj(std.ap* text, bool _Built, uint _Newsize)
+    internal static void _Tidy(std.@string* text, bool _Built, uint _Newsize)
     {
         TidyText(text, _Built, _Newsize, 1u);
     }
 
-    internal static void app(std.ao* text, bool _Built, uint _Newsize)
+    internal static void _Tidy(std.wstring* text, bool _Built, uint _Newsize)
     {
         TidyText(text, _Built, _Newsize, 2u);
     }
 
-    internal static bool apk(std.ap* text, uint _Newsize, bool _Trim)
+    internal static bool _Grow(std.@string* text, uint _Newsize, bool _Trim)
     {
         return GrowText(text, _Newsize, 1u);
     }
 
     // assign(_Ptr, _Count) of the wide string.
-    internal static std.ao* aou(std.ao* text, char* _Ptr, uint _Count)
+    internal static std.wstring* assign(std.wstring* text, char* _Ptr, uint _Count)
     {
         if (GrowText(text, _Count, 2u))
         {
@@ -93,7 +93,7 @@ internal unsafe partial class Module1
     }
 
     // assign(_Right, _Roff, _Count): the count is clipped to what follows _Roff.
-    internal static std.ap* apf(std.ap* text, std.ap* _Right, uint _Roff, uint _Count)
+    internal static std.@string* assign(std.@string* text, std.@string* _Right, uint _Roff, uint _Count)
     {
         uint rightSize = (uint)*(int*)((byte*)_Right + 0x10);
         if (rightSize < _Roff)
@@ -114,7 +114,7 @@ internal unsafe partial class Module1
     }
 
     // find(_Ptr, _Off, _Count): uint.MaxValue (npos) when absent.
-    internal static uint aqc(std.ap* text, sbyte* _Ptr, uint _Off, uint _Count)
+    internal static uint find(std.@string* text, sbyte* _Ptr, uint _Off, uint _Count)
     {
         uint size = (uint)*(int*)((byte*)text + 0x10);
         if (_Count == 0u && _Off <= size)
@@ -136,7 +136,7 @@ internal unsafe partial class Module1
     }
 
     // rfind(_Ptr, _Off, _Count): the last match starting at or before _Off.
-    internal static uint ari(std.ap* text, sbyte* _Ptr, uint _Off, uint _Count)
+    internal static uint rfind(std.@string* text, sbyte* _Ptr, uint _Off, uint _Count)
     {
         uint size = (uint)*(int*)((byte*)text + 0x10);
         if (_Count == 0u)
@@ -165,7 +165,7 @@ internal unsafe partial class Module1
     }
 
     // compare(_Ptr).
-    internal static int arl(std.ap* text, sbyte* _Ptr)
+    internal static int compare(std.@string* text, sbyte* _Ptr)
     {
         sbyte* end = _Ptr;
         while (*end != 0)

@@ -25,12 +25,12 @@ internal unsafe partial class Module1
             byte* source = (byte*)first + index * _Sz;
             if (_Sz == 132u)
             {
-                bie((DuiLib.CDuiString*)(block + index * _Sz), (DuiLib.CDuiString*)source);
-                bif((DuiLib.CDuiString*)source);
+                CopyDuiString((DuiLib.CDuiString*)(block + index * _Sz), (DuiLib.CDuiString*)source);
+                DestroyDuiString((DuiLib.CDuiString*)source);
             }
             else
             {
-                apu((SFILEATTRIBUTE*)(block + index * _Sz), (SFILEATTRIBUTE*)source);
+                CopyAttribute((SFILEATTRIBUTE*)(block + index * _Sz), (SFILEATTRIBUTE*)source);
             }
         }
         if (first != 0u)
@@ -42,18 +42,18 @@ internal unsafe partial class Module1
         *(int*)((byte*)list + 8) = (int)(block + newCapacity * _Sz);
     }
 
-    internal static void aqh(std.cn* list, uint _Count)
+    internal static void _Reserve(std.vector_SFILEATTRIBUTE* list, uint _Count)
     {
         ReserveSlots(list, _Count, 40u);
     }
 
-    internal static void art(std.cr* list, uint _Count)
+    internal static void _Reserve(std.vector_CDuiString* list, uint _Count)
     {
         ReserveSlots(list, _Count, 132u);
     }
 
     // _Tidy of the attribute list. SFILEATTRIBUTE has nothing to destroy.
-    internal static void aqe(std.cn* list)
+    internal static void _Tidy(std.vector_SFILEATTRIBUTE* list)
     {
         int first = *(int*)list;
         if (first != 0)
@@ -65,14 +65,14 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static SFILEATTRIBUTE* apu(SFILEATTRIBUTE* target, SFILEATTRIBUTE* _Right)
+    internal static SFILEATTRIBUTE* CopyAttribute(SFILEATTRIBUTE* target, SFILEATTRIBUTE* _Right)
     {
         memmove((void*)target, (void*)_Right, 40u);
         return target;
     }
 
     // CDuiString(const CDuiString&): text shorter than 63 chars stays in the local buffer at 4.
-    internal static DuiLib.CDuiString* bie(DuiLib.CDuiString* target, DuiLib.CDuiString* src)
+    internal static DuiLib.CDuiString* CopyDuiString(DuiLib.CDuiString* target, DuiLib.CDuiString* src)
     {
         char* text = (char*)*(int*)src;
         uint length = 0u;
@@ -90,7 +90,7 @@ internal unsafe partial class Module1
         return target;
     }
 
-    internal static void bif(DuiLib.CDuiString* target)
+    internal static void DestroyDuiString(DuiLib.CDuiString* target)
     {
         if (*(int*)target != (int)((byte*)target + 4))
         {

@@ -9,7 +9,7 @@ internal unsafe partial class Module1
     }
 
     // The STL's bad_alloc: never returns.
-    internal static void bib()
+    internal static void _Xbad_alloc()
     {
         throw new System.OutOfMemoryException("bad allocation");
     }

@@ -21,21 +21,21 @@ internal unsafe partial class Module1
     private static readonly ColorKernel colorKernel = ConvertYCbCrToRgb;
     private static readonly ResampleKernel resampleKernel = ResampleRowBoth;
 
-    internal static readonly int abj = (int)Marshal.GetFunctionPointerForDelegate(idctKernel);
-    internal static readonly int abp = (int)Marshal.GetFunctionPointerForDelegate(colorKernel);
-    internal static readonly int abn = (int)Marshal.GetFunctionPointerForDelegate(resampleKernel);
+    internal static readonly int stbi__idct_block = (int)Marshal.GetFunctionPointerForDelegate(idctKernel);
+    internal static readonly int stbi__YCbCr_to_RGB_row = (int)Marshal.GetFunctionPointerForDelegate(colorKernel);
+    internal static readonly int stbi__resample_row_hv_2 = (int)Marshal.GetFunctionPointerForDelegate(resampleKernel);
 
     // This build has no SSE2 kernels: the SSE2 slots hold the plain ones, which compute the same.
-    internal static readonly int abq = abj;
-    internal static readonly int abr = abp;
-    internal static readonly int abs = abn;
+    internal static readonly int stbi__idct_simd = stbi__idct_block;
+    internal static readonly int stbi__YCbCr_to_RGB_simd = stbi__YCbCr_to_RGB_row;
+    internal static readonly int stbi__resample_row_hv_2_simd = stbi__resample_row_hv_2;
 
-    // stbi__vertically_flip_on_load and stbi__unpremultiply_on_load.
-    internal static int abg;
-    internal static int aao;
+    // The two on-load flags, off until set.
+    internal static int stbi__vertically_flip_on_load;
+    internal static int stbi__unpremultiply_on_load;
 
     // CPUID leaf 1, EDX: reports the SSE2 bit when /proc/cpuinfo lists sse2.
-    internal static int bji()
+    internal static int stbi__cpuid3()
     {
         try
         {
@@ -50,9 +50,9 @@ internal unsafe partial class Module1
         return 0;
     }
 
-    // stbi__load_main: decodes the bytes from img_buffer to img_buffer_end into a malloc'd block
+    // Decodes the bytes from img_buffer to img_buffer_end into a malloc'd block
     // of req_comp channels, or the image's own when 0. Null when they can't be decoded.
-    internal static byte* asj(stbimage.stbi__context* s, int* x, int* y, int* comp, int req_comp)
+    internal static byte* stbi__load_main(stbimage.stbi__context* s, int* x, int* y, int* comp, int req_comp)
     {
         int start = *(int*)((byte*)s + 168);
         byte[] bytes = new byte[*(int*)((byte*)s + 172) - start];
@@ -74,8 +74,8 @@ internal unsafe partial class Module1
         return result;
     }
 
-    // stbi__get16be over stbi__get8: 0 past img_buffer_end.
-    internal static int aso(stbimage.stbi__context* s)
+    // Two stbi__get8 reads, high byte first, each 0 past img_buffer_end.
+    internal static int stbi__get16be(stbimage.stbi__context* s)
     {
         int high = 0;
         int low = 0;
