@@ -13,7 +13,7 @@ internal unsafe partial class Module1
             uint charCount = (uint)(*(int*)((byte*)_Right + 0x10) + 1);
             if (charCount != 0u)
             {
-                memmove((void*)target, (void*)_Right, charCount << 1);
+                memmove(target, _Right, charCount << 1);
             }
         }
         else
@@ -185,7 +185,7 @@ internal unsafe partial class Module1
         HDC__* hdc = GetDC(null);
         // 4 (CBM_INIT) fills the bitmap from the FreeImage bits. The returned bitmap belongs to
         // the caller.
-        HBITMAP__* hbmm = CreateDIBitmap(hdc, FreeImage_GetInfoHeader(dib), 4u, (void*)FreeImage_GetBits(dib), FreeImage_GetInfo(dib), 0u);
+        HBITMAP__* hbmm = CreateDIBitmap(hdc, FreeImage_GetInfoHeader(dib), 4u, FreeImage_GetBits(dib), FreeImage_GetInfo(dib), 0u);
         ReleaseDC(null, hdc);
         return hbmm;
     }
@@ -248,7 +248,6 @@ internal unsafe partial class Module1
             _Reserve(list, 1u);
         }
         SFILEATTRIBUTE* slot = (SFILEATTRIBUTE*)*(int*)((byte*)list + 0x4);
-        SFILEATTRIBUTE* block = slot;
         bool constructed = false;
         // The end pointer moves past the slot only after the copy has returned without throwing.
         try
@@ -263,13 +262,13 @@ internal unsafe partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)block, (void*)slot);
+                delete(slot, slot);
             }
         }
         *(int*)((byte*)list + 0x4) = *(int*)((byte*)list + 0x4) + 40;
     }
 
-    internal static void delete(void* A_0, void* A_1)
+    internal static void delete(void* block, void* place)
     {
     }
 
@@ -406,7 +405,7 @@ internal unsafe partial class Module1
             uint byteCount = (uint)(*(int*)((byte*)_Right + 0x10) + 1);
             if (byteCount != 0u)
             {
-                memmove((void*)target, (void*)_Right, byteCount);
+                memmove(target, _Right, byteCount);
             }
         }
         else
@@ -579,7 +578,6 @@ internal unsafe partial class Module1
             source = _Val;
         }
         DuiLib.CDuiString* slot = (DuiLib.CDuiString*)*(int*)((byte*)list + 4);
-        DuiLib.CDuiString* block = slot;
         bool constructed = false;
         try
         {
@@ -593,7 +591,7 @@ internal unsafe partial class Module1
         {
             if (!constructed)
             {
-                delete((void*)block, (void*)slot);
+                delete(slot, slot);
             }
         }
         *(int*)((byte*)list + 4) = *(int*)((byte*)list + 4) + 132;
@@ -645,7 +643,7 @@ internal unsafe partial class Module1
             *(int*)opaque = (int)offset + *(int*)((byte*)opaque + 4);
             // Returns the bytes left after the new position. For example, a size of 1000 with a
             // seek to 300 gives 700.
-            uint remaining = (uint)((long)(uint)*(int*)((byte*)opaque + 0xc) - offset);
+            uint remaining = (uint)((uint)*(int*)((byte*)opaque + 0xc) - offset);
             *(int*)((byte*)opaque + 8) = (int)remaining;
             returnValue = remaining;
         }
@@ -654,7 +652,7 @@ internal unsafe partial class Module1
 
     internal static int write_buffer(void* opaque, byte* buf, int buf_size)
     {
-        return (int)fwrite((void*)buf, 1u, (uint)buf_size, (_iobuf*)opaque);
+        return (int)fwrite(buf, 1u, (uint)buf_size, (_iobuf*)opaque);
     }
 
     internal static FFmpegToPic* InitFrameConverter(FFmpegToPic* converter)
@@ -685,7 +683,7 @@ internal unsafe partial class Module1
 
     internal static int ReadFromFile(void* user, sbyte* data, int size)
     {
-        return (int)fread((void*)data, 1u, (uint)size, (_iobuf*)user);
+        return (int)fread(data, 1u, (uint)size, (_iobuf*)user);
     }
 
     internal static void SkipInFile(void* user, int n)
@@ -723,7 +721,6 @@ internal unsafe partial class Module1
             {
                 int topOffset = 0;
                 int bottomOffset = (height - 1) * width;
-                int rowStep = -width;
                 uint rows = (uint)halfHeight;
                 do
                 {
@@ -749,7 +746,7 @@ internal unsafe partial class Module1
                         } while (column < width);
                     }
                     topOffset = width + topOffset;
-                    bottomOffset = rowStep + bottomOffset;
+                    bottomOffset = bottomOffset - width;
                     rows = rows - 1u;
                 } while (rows > 0u);
             }

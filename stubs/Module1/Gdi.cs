@@ -10,7 +10,7 @@ internal unsafe partial class Module1
 
     internal static int ReleaseDC(HWND__* hWnd, HDC__* hDC)
     {
-        delete((void*)hDC);
+        delete(hDC);
         return 1;
     }
 
@@ -29,7 +29,7 @@ internal unsafe partial class Module1
         // 4 is CBM_INIT: the rows are filled from pjBits.
         if ((flInit & 4u) != 0u && pjBits != null)
         {
-            memmove((void*)(bitmap + 16), pjBits, rowsSize);
+            memmove(bitmap + 16, pjBits, rowsSize);
         }
         return (HBITMAP__*)bitmap;
     }

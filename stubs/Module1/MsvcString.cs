@@ -34,9 +34,9 @@ internal unsafe partial class Module1
             byte* heap = (byte*)*(int*)text;
             if (_Newsize != 0u)
             {
-                memmove(text, (void*)heap, _Newsize * charSize);
+                memmove(text, heap, _Newsize * charSize);
             }
-            FreeBlock((void*)heap, capacity + 1u, charSize);
+            FreeBlock(heap, capacity + 1u, charSize);
         }
         *(int*)((byte*)text + 0x14) = (int)localCapacity;
         SetTextSize(text, _Newsize, charSize);
@@ -55,7 +55,7 @@ internal unsafe partial class Module1
                 newCapacity = capacity + capacity / 2u;
             }
             byte* block = (byte*)AllocateBlock(newCapacity + 1u, charSize, true);
-            memmove((void*)block, (void*)TextBuffer(text, charSize), (uint)(*(int*)((byte*)text + 0x10) + 1) * charSize);
+            memmove(block, TextBuffer(text, charSize), (uint)(*(int*)((byte*)text + 0x10) + 1) * charSize);
             if (16u / charSize - 1u < capacity)
             {
                 FreeBlock((void*)*(int*)text, capacity + 1u, charSize);
@@ -86,7 +86,7 @@ internal unsafe partial class Module1
     {
         if (GrowText(text, _Count, 2u))
         {
-            memmove((void*)TextBuffer(text, 2u), (void*)_Ptr, _Count * 2u);
+            memmove(TextBuffer(text, 2u), _Ptr, _Count * 2u);
         }
         SetTextSize(text, _Count, 2u);
         return text;
@@ -107,7 +107,7 @@ internal unsafe partial class Module1
         }
         if (GrowText(text, count, 1u))
         {
-            memmove((void*)TextBuffer(text, 1u), (void*)(TextBuffer(_Right, 1u) + _Roff), count);
+            memmove(TextBuffer(text, 1u), TextBuffer(_Right, 1u) + _Roff, count);
         }
         SetTextSize(text, count, 1u);
         return text;

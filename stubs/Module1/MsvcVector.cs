@@ -67,7 +67,7 @@ internal unsafe partial class Module1
 
     internal static SFILEATTRIBUTE* CopyAttribute(SFILEATTRIBUTE* target, SFILEATTRIBUTE* _Right)
     {
-        memmove((void*)target, (void*)_Right, 40u);
+        memmove(target, _Right, 40u);
         return target;
     }
 
@@ -85,7 +85,7 @@ internal unsafe partial class Module1
         {
             buffer = (char*)@new((length + 1u) * 2u);
         }
-        memmove((void*)buffer, (void*)text, (length + 1u) * 2u);
+        memmove(buffer, text, (length + 1u) * 2u);
         *(int*)target = (int)buffer;
         return target;
     }
