@@ -45,11 +45,11 @@ namespace OpenWordDll
             byte[] bytes1 = new byte[size];
             Marshal.Copy(lpfile, bytes1, 0, size);
             MemoryStream memoryStream = new MemoryStream();
-            MemoryStream memoryStreamPDF = new MemoryStream(bytes1);
+            MemoryStream memoryStreamCad = new MemoryStream(bytes1);
 
-            if (Aspose.CAD.Image.CanLoad(memoryStreamPDF))
+            if (Aspose.CAD.Image.CanLoad(memoryStreamCad))
             {
-                Aspose.CAD.Image image = Aspose.CAD.Image.Load(memoryStreamPDF);
+                Aspose.CAD.Image image = Aspose.CAD.Image.Load(memoryStreamCad);
 
                 CadRasterizationOptions rasterizationOptions = new Aspose.CAD.ImageOptions.CadRasterizationOptions();
                 // The drawing is fitted into a 500 by 500 page before it is rasterised.
@@ -71,14 +71,14 @@ namespace OpenWordDll
             {
                 BmpSize = 0;
                 memoryStream.Close();
-                memoryStreamPDF.Close();
+                memoryStreamCad.Close();
                 // Unrecognised CAD data hands back the caller's own input pointer with BmpSize 0,
                 // so callers must test BmpSize before treating the result as an image.
                 return lpfile;
             }
             byte[] bytes2 = memoryStream.ToArray();
             memoryStream.Close();
-            memoryStreamPDF.Close();
+            memoryStreamCad.Close();
             // The returned address points at the first byte of the managed JPEG buffer. The caller
             // reads exactly BmpSize bytes from it.
             return Pin(bytes2);
@@ -90,16 +90,16 @@ namespace OpenWordDll
 
             byte[] bytes1 = new byte[size];
             Marshal.Copy(lpfile, bytes1, 0, size);
-            MemoryStream memoryStreamEqub = new MemoryStream(bytes1);
+            MemoryStream memoryStreamEpub = new MemoryStream(bytes1);
             try
             {
-                Epub epub = new Epub(memoryStreamEqub);
+                Epub epub = new Epub(memoryStreamEpub);
                 List<NavPoint> toc = epub.TOC;
                 if(toc.Count>0)
                 {
                     // When a table of contents exists, only its first entry's text is returned,
                     // not the whole book.
-                    strText = toc[0].ContentData.GetContentAsPlainText().ToString();
+                    strText = toc[0].ContentData.GetContentAsPlainText();
                 }
                 else
                 {
@@ -108,12 +108,12 @@ namespace OpenWordDll
             }
             catch (Exception ex)
             {
-                memoryStreamEqub.Close();
+                memoryStreamEpub.Close();
                 // The error text comes back through the same channel as extracted text. A caller
                 // can only tell failure by comparing against this exact string.
                 return "打开equb文件失败";
             }
-            memoryStreamEqub.Close();
+            memoryStreamEpub.Close();
             return strText;
         }
 
@@ -185,10 +185,10 @@ namespace OpenWordDll
             byte[] bytes1 = new byte[size];
             Marshal.Copy(lpfile, bytes1, 0, size);
             MemoryStream memoryStream = new MemoryStream();
-            MemoryStream memoryStreamExcel = new MemoryStream(bytes1);
+            MemoryStream memoryStreamSvg = new MemoryStream(bytes1);
             try
             {
-                SVGDocument doc = new Aspose.Svg.SVGDocument(memoryStreamExcel, "");
+                SVGDocument doc = new Aspose.Svg.SVGDocument(memoryStreamSvg, "");
 
 
                 Aspose.Svg.Rendering.Image.ImageRenderingOptions options = new Aspose.Svg.Rendering.Image.ImageRenderingOptions();
@@ -196,7 +196,7 @@ namespace OpenWordDll
                 // caller has to detect the format from the bytes.
                 options.Format = Aspose.Svg.Rendering.Image.ImageFormat.Png;
                 Aspose.Svg.Rendering.Image.ImageDevice device = new Aspose.Svg.Rendering.Image.ImageDevice(options, memoryStream);
-                ((Aspose.Svg.Dom.Document)doc).RenderTo((Aspose.Svg.Rendering.IDevice)device);
+                doc.RenderTo(device);
 
             }
             catch (Exception ex)
@@ -206,7 +206,7 @@ namespace OpenWordDll
             BmpSize = (int)memoryStream.Length;
             byte[] bytes2 = memoryStream.ToArray();
             memoryStream.Close();
-            memoryStreamExcel.Close();
+            memoryStreamSvg.Close();
             return Pin(bytes2);
         }
 
@@ -291,7 +291,7 @@ namespace OpenWordDll
             byte[] bytes1 = new byte[size];
             Marshal.Copy(lpfile, bytes1, 0, size);
             MemoryStream memoryStreamPdf = new MemoryStream(bytes1);
-            MemoryStream memoryStreamOut = new MemoryStream(); ;
+            MemoryStream memoryStreamOut = new MemoryStream();
             try
             {
                 Aspose.Pdf.Document doc = new Aspose.Pdf.Document(memoryStreamPdf);
@@ -318,10 +318,10 @@ namespace OpenWordDll
             byte[] bytes1 = new byte[size];
             Marshal.Copy(lpfile, bytes1, 0, size);
             MemoryStream memoryStream = new MemoryStream(bytes1);
-            Aspose.Words.FileFormatInfo i = null;
+            Aspose.Words.FileFormatInfo info = null;
             try
             {
-                i = Aspose.Words.FileFormatUtil.DetectFileFormat(memoryStream);
+                info = Aspose.Words.FileFormatUtil.DetectFileFormat(memoryStream);
             }
             catch (Exception ex)
             {
@@ -333,7 +333,7 @@ namespace OpenWordDll
             // The other codes are 1 for plain text, 5 for DXF, 2 for CAD, 6 for PDF, 3 for
             // spreadsheet and 4 for presentation. Negative values mean the format was not
             // recognised by the probe that was tried.
-            switch (i.LoadFormat)
+            switch (info.LoadFormat)
             {
                 case Aspose.Words.LoadFormat.Doc:
                     nReturn = 11;
@@ -384,7 +384,7 @@ namespace OpenWordDll
             }
             // Text input is tested for a DXF header. A recognised version returns 5, and both an
             // unknown version and a failing check fall back to 1 for plain text.
-            if (i.LoadFormat == Aspose.Words.LoadFormat.Text)
+            if (info.LoadFormat == Aspose.Words.LoadFormat.Text)
             {
                 netDxf.Header.DxfVersion version = netDxf.Header.DxfVersion.Unknown;
                 
@@ -500,10 +500,10 @@ namespace OpenWordDll
             byte[] bytes1 = new byte[size];
             Marshal.Copy(lpfile, bytes1, 0, size);
             MemoryStream memoryStream = new MemoryStream(bytes1);
-            Aspose.Words.FileFormatInfo i = null;
+            Aspose.Words.FileFormatInfo info = null;
             try
             {
-                i = Aspose.Words.FileFormatUtil.DetectFileFormat(memoryStream);
+                info = Aspose.Words.FileFormatUtil.DetectFileFormat(memoryStream);
             }
             catch (Exception ex)
             {
@@ -513,14 +513,14 @@ namespace OpenWordDll
             memoryStream.Close();
             // The return codes are -1 for undetected, 1 for plain text, 2 for HTML and 0 for any
             // other format Aspose.Words recognised.
-            if (i.LoadFormat == Aspose.Words.LoadFormat.Unknown)
+            if (info.LoadFormat == Aspose.Words.LoadFormat.Unknown)
                 return -1;
-            if (i.LoadFormat == Aspose.Words.LoadFormat.Text)
+            if (info.LoadFormat == Aspose.Words.LoadFormat.Text)
             {
                 return 1;
             }
 
-            if (i.LoadFormat == Aspose.Words.LoadFormat.Html)
+            if (info.LoadFormat == Aspose.Words.LoadFormat.Html)
             {
                 return 2;
             }
