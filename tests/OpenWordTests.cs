@@ -32,12 +32,12 @@ public class OpenWordTests
     {
         // The host keeps the address in its own memory and reads the picture later, when the
         // collector may have run.
-        IntPtr host = Marshal.AllocHGlobal(8);
+        IntPtr host = Marshal.AllocHGlobal(IntPtr.Size + 4);
         Host(call, input, host);
         GC.Collect();
         GC.WaitForPendingFinalizers();
         GC.Collect();
-        int size = Marshal.ReadInt32(host, 4);
+        int size = Marshal.ReadInt32(host, IntPtr.Size);
         byte[] output = new byte[size];
         Marshal.Copy(Marshal.ReadIntPtr(host), output, 0, size);
         return size == 0 ? null : new Bitmap(new MemoryStream(output));
@@ -49,7 +49,7 @@ public class OpenWordTests
     {
         int size = 0;
         Marshal.WriteIntPtr(host, call(Unmanaged(input), input.Length, ref size));
-        Marshal.WriteInt32(host, 4, size);
+        Marshal.WriteInt32(host, IntPtr.Size, size);
     }
 
     static bool Inked(Bitmap picture, int left, int top, int width, int height) =>
